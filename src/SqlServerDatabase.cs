@@ -1,0 +1,136 @@
+using System.Data;
+using System.Data.OleDb;
+using System.Data.SqlClient;
+
+namespace DALVORIA.Database
+{
+	/// <summary>
+	/// SqlServerDatabase 的摘要说明。
+	/// </summary>
+	public class SqlServerDatabase : DatabaseInterface
+	{
+		/// <summary>
+		/// Each call makes a new, unopened connection; the caller opens and closes it.
+		/// </summary>
+		public SqlConnection GetConnection(string connectString)
+		{
+			return new SqlConnection(connectString);
+		}
+
+		public void SetParameters
+            (SqlCommand com,object[] opars)
+		{
+			// opars is read as name/value pairs: even slots are names, odd slots are values. An
+			// odd trailing element is ignored, since Length / 2 rounds down, e.g. 5 items give 2
+			// pairs.
+			for(int i = 0;i < opars.Length / 2;i++)
+			{
+				// A null name skips the whole pair, so its value is never bound.
+				if(opars[i*2] != null)
+				{
+					SqlParameter par = new SqlParameter
+						(opars[i*2].ToString(),opars[i*2+1]);
+					com.Parameters.Add(par);
+				}
+			}
+		}
+        public void ExecuteNonQuery(string sql, CommandType commandType, string connectString, int timeOut, params object[] opars)
+        {
+            // A new connection is opened per call and closed at the end; timeOut is not applied to
+            // the command.
+            SqlConnection conn = GetConnection(connectString);
+            conn.Open();
+            SqlCommand comm = new SqlCommand(sql, conn);
+            comm.CommandType = commandType;
+            SetParameters(comm, opars);
+            comm.ExecuteNonQuery();
+            conn.Close();
+        }
+        /// <summary>
+        /// Returns the first column of the first row as text, or an empty string when the query
+        /// yields no row.
+        /// </summary>
+        public string ExecuteScalar(string sql, CommandType commandType, string connectString,  int timeOut, params object[] opars)
+        {
+            SqlConnection conn = GetConnection(connectString);
+            conn.Open();
+            SqlCommand comm = new SqlCommand(sql, conn);
+            comm.CommandType = commandType;
+            SetParameters(comm, opars);
+            // The connection is closed only after the value is read, since ExecuteScalar needs the
+            // open connection.
+            object o = comm.ExecuteScalar();
+            conn.Close();
+            if(o != null)
+                return o.ToString();
+            else
+                return "";
+        }
+
+        /// <summary>
+        /// Reads up to 1000 bytes from column 0 of the first row into a fixed buffer; shorter
+        /// values leave the remaining bytes zero.
+        /// </summary>
+        public object ExecuteScalarObject(string sql, CommandType commandType, string connectString, int timeOut, params object[] opars)
+        {
+            SqlConnection conn = GetConnection(connectString);
+            conn.Open();
+            SqlCommand comm = new SqlCommand(sql, conn);
+            comm.CommandType = commandType;
+            SetParameters(comm, opars);
+            SqlDataReader reader = comm.ExecuteReader();
+            // The reader is advanced once so GetBytes works on the first row.
+            reader.Read();
+            byte[] raw = new byte[1000];
+            reader.GetBytes(0, 0, raw, 0, 1000);
+            conn.Close();
+
+            if (raw != null)
+                return raw;
+            else
+                return null;
+        }
+        /// <summary>
+        /// Fill loads every result set into the returned DataSet, one table per result set.
+        /// </summary>
+        public DataSet ExecuteDataSet(string sql, CommandType commandType, string connectString, int timeOut, params object[] opars)
+        {
+            SqlConnection conn = GetConnection(connectString);
+            conn.Open();
+            SqlCommand comm = new SqlCommand(sql, conn);
+            comm.CommandType = commandType;
+            SetParameters(comm, opars);
+            SqlDataAdapter adapter = new SqlDataAdapter(comm);
+            DataSet dataSet = new DataSet();
+            adapter.Fill(dataSet);
+            if (conn.State != System.Data.ConnectionState.Closed)
+                conn.Close();
+            return dataSet;
+        }
+
+        public DataTable ExecuteDataTable(string sql, CommandType commandType, string connectString, int timeOut, string tableName, params object[] opars)
+        {
+            DataSet ds = ExecuteDataSet(sql, commandType, connectString,timeOut, opars);
+            // Only the first result set is kept and renamed to tableName; a query with no result
+            // set has no table 0.
+            DataTable dataTable = ds.Tables[0];
+            dataTable.TableName = tableName;
+            return dataTable;
+        }
+
+        /// <summary>
+        /// The reader is returned while its connection is still open; the caller owns both and must
+        /// close the reader.
+        /// </summary>
+        public object ExecuteDataReader(string sql, CommandType commandType,string connectString, int timeOut, string tableName, params object[] opars)
+        {
+            SqlConnection conn = GetConnection(connectString);
+            conn.Open();
+            SqlCommand comm = new SqlCommand(sql, conn);
+            comm.CommandType = commandType;
+            SetParameters(comm, opars);
+            SqlDataReader dataReader = comm.ExecuteReader();
+            return dataReader;
+        }
+    }
+}
