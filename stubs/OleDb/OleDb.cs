@@ -8,7 +8,7 @@ using Microsoft.Data.Sqlite;
 
 namespace System.Data.OleDb
 {
-	public enum OleDbType { Integer = 3, Double = 5, Date = 7, Decimal = 14, VarChar = 200 }
+	public enum OleDbType { Integer, Double, Date, Decimal, VarChar }
 
 	public class OleDbConnection : SqliteConnection
 	{
