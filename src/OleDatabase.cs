@@ -66,11 +66,18 @@ namespace DALVORIA.Database
         {
             OleDbConnection conn = GetConnection(connectString);
             conn.Open();
-            OleDbCommand comm = new OleDbCommand(sql, conn);
-            // commandType is not applied here, so the command always runs as text.
-            SetParameters(comm, opars);
-            comm.ExecuteNonQuery();
-            conn.Close();
+            try
+            {
+                OleDbCommand comm = new OleDbCommand(sql, conn);
+                comm.CommandType = commandType;
+                comm.CommandTimeout = timeOut;
+                SetParameters(comm, opars);
+                comm.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+            }
         }
         public void ExecuteNonQueryKeepConnection(string sql, CommandType commandType, string connectString, int timeOut, params object[] opars)
 		{
@@ -83,6 +90,8 @@ namespace DALVORIA.Database
 			}
 			OleDbConnection conn = connection;
 			OleDbCommand comm = new OleDbCommand(sql,conn);
+			comm.CommandType = commandType;
+			comm.CommandTimeout = timeOut;
 			SetParameters(comm,opars);
 			comm.ExecuteNonQuery();
 		}
@@ -104,89 +113,121 @@ namespace DALVORIA.Database
 		{
             OleDbConnection conn = GetConnection(connectString);
 			conn.Open();
-			OleDbCommand comm = new OleDbCommand(sql,conn);
-			SetParameters(comm,opars);
-			object o = comm.ExecuteScalar();
-            
-			conn.Close();
-			if(o != null)
-				return o.ToString();
-			else
-				return "";
+			try
+			{
+				OleDbCommand comm = new OleDbCommand(sql,conn);
+				comm.CommandType = commandType;
+				comm.CommandTimeout = timeOut;
+				SetParameters(comm,opars);
+				object o = comm.ExecuteScalar();
+				if(o != null)
+					return o.ToString();
+				else
+					return "";
+			}
+			finally
+			{
+				conn.Close();
+			}
 		}
         public object ExecuteScalarObject(string sql, CommandType commandType, string connectString, int timeOut, params object[] opars)
         {
             OleDbConnection conn = GetConnection(connectString);
 			conn.Open();
-			OleDbCommand comm = new OleDbCommand(sql,conn);
-			SetParameters(comm, opars);
-			OleDbDataReader reader = comm.ExecuteReader();
-			reader.Read();
-			byte[] raw = new byte[1000];
-			reader.GetBytes(0, 0, raw, 0, 1000);
-			conn.Close();
-			if (raw != null)
-				return raw;
-			else
-				return null;
+			try
+			{
+				OleDbCommand comm = new OleDbCommand(sql,conn);
+				comm.CommandType = commandType;
+				comm.CommandTimeout = timeOut;
+				SetParameters(comm, opars);
+				OleDbDataReader reader = comm.ExecuteReader();
+				object raw = null;
+				if (reader.Read())
+					raw = reader.GetValue(0);
+				if (raw != null && !(raw is DBNull))
+					return raw;
+				else
+					return null;
+			}
+			finally
+			{
+				conn.Close();
+			}
         }
         public DataSet ExecuteDataSet(string sql, CommandType commandType, string connectString, int timeOut, params object[] opars)
         {
             OleDbConnection conn = GetConnection(connectString);
             conn.Open();
-            OleDbCommand comm = new OleDbCommand(sql, conn);
-            SetParameters(comm,opars);
-            OleDbDataAdapter adapter = new OleDbDataAdapter(comm);
-            DataSet dataSet = new DataSet();
-            adapter.Fill(dataSet);
-            // The connection is left open after Fill here; only garbage collection will release
-            // it.
-            return dataSet;
+            try
+            {
+                OleDbCommand comm = new OleDbCommand(sql, conn);
+                comm.CommandType = commandType;
+                comm.CommandTimeout = timeOut;
+                SetParameters(comm,opars);
+                OleDbDataAdapter adapter = new OleDbDataAdapter(comm);
+                DataSet dataSet = new DataSet();
+                adapter.Fill(dataSet);
+                return dataSet;
+            }
+            finally
+            {
+                conn.Close();
+            }
         }
 
         public DataTable ExecuteDataTable(string sql, CommandType commandType, string connectString, int timeOut, string tableName, params object[] opars)
 		{
 			OleDbConnection conn = GetConnection(connectString);
             conn.Open();
-			OleDbCommand comm = new OleDbCommand(sql,conn);
-			SetParameters(comm,opars);
-			// Copies the reader by hand into a table whose columns are all typed System.Object.
-			OleDbDataReader dataReader = comm.ExecuteReader();
-			DataTable dataTable = new DataTable();
-			DataTable drs = dataReader.GetSchemaTable();
-			foreach (DataRow dr in drs.Rows)
+			try
 			{
-				// Column 0 of the schema table is the column name; a duplicate name makes Add
-				// throw.
-				dataTable.Columns.Add(dr[0].ToString(),
-					System.Type.GetType("System.Object"));
-			}
-			while (dataReader.Read())
-			{
-				DataRow newRow = dataTable.NewRow();
-				for (int i = 0; i < drs.Rows.Count; ++i)
+				OleDbCommand comm = new OleDbCommand(sql,conn);
+				comm.CommandType = commandType;
+				comm.CommandTimeout = timeOut;
+				SetParameters(comm,opars);
+				// Copies the reader by hand into a table whose columns are all typed System.Object.
+				OleDbDataReader dataReader = comm.ExecuteReader();
+				DataTable dataTable = new DataTable();
+				DataTable drs = dataReader.GetSchemaTable();
+				foreach (DataRow dr in drs.Rows)
 				{
-					string s = drs.Rows[i][0].ToString();
-					newRow[i] = dataReader.GetValue(i);
+					// Column 0 of the schema table is the column name; a duplicate name makes Add
+					// throw.
+					dataTable.Columns.Add(dr[0].ToString(),
+						System.Type.GetType("System.Object"));
 				}
-				dataTable.Rows.Add(newRow);
+				while (dataReader.Read())
+				{
+					DataRow newRow = dataTable.NewRow();
+					for (int i = 0; i < drs.Rows.Count; ++i)
+					{
+						string s = drs.Rows[i][0].ToString();
+						newRow[i] = dataReader.GetValue(i);
+					}
+					dataTable.Rows.Add(newRow);
+				}
+				dataReader.Close();
+				dataTable.TableName = tableName;
+				return dataTable;
 			}
-			dataReader.Close();
-			conn.Close(); 
-            dataTable.TableName = tableName;
-			return dataTable;
+			finally
+			{
+				conn.Close();
+			}
 		}
 
 		/// <summary>
-		/// Returns an open reader; the caller must close it to free the connection.
+		/// Returns an open reader; closing it closes its connection.
 		/// </summary>
 		public object ExecuteDataReader(string sql, CommandType commandType, string connectString, int timeOut, string tableName, params object[] opars)
         {
 			OleDbConnection conn = GetConnection(connectString);
 			conn.Open();
 			OleDbCommand comm = new OleDbCommand(sql,conn);
+			comm.CommandType = commandType;
+			comm.CommandTimeout = timeOut;
 			SetParameters(comm, opars);
-			OleDbDataReader dataReader = comm.ExecuteReader();
+			OleDbDataReader dataReader = comm.ExecuteReader(CommandBehavior.CloseConnection);
 			return dataReader;
 		}
     }

@@ -36,15 +36,21 @@ namespace DALVORIA.Database
 		}
         public void ExecuteNonQuery(string sql, CommandType commandType, string connectString, int timeOut, params object[] opars)
         {
-            // A new connection is opened per call and closed at the end; timeOut is not applied to
-            // the command.
+            // A new connection is opened per call and closed at the end.
             SqlConnection conn = GetConnection(connectString);
             conn.Open();
-            SqlCommand comm = new SqlCommand(sql, conn);
-            comm.CommandType = commandType;
-            SetParameters(comm, opars);
-            comm.ExecuteNonQuery();
-            conn.Close();
+            try
+            {
+                SqlCommand comm = new SqlCommand(sql, conn);
+                comm.CommandType = commandType;
+                comm.CommandTimeout = timeOut;
+                SetParameters(comm, opars);
+                comm.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+            }
         }
         /// <summary>
         /// Returns the first column of the first row as text, or an empty string when the query
@@ -54,41 +60,55 @@ namespace DALVORIA.Database
         {
             SqlConnection conn = GetConnection(connectString);
             conn.Open();
-            SqlCommand comm = new SqlCommand(sql, conn);
-            comm.CommandType = commandType;
-            SetParameters(comm, opars);
-            // The connection is closed only after the value is read, since ExecuteScalar needs the
-            // open connection.
-            object o = comm.ExecuteScalar();
-            conn.Close();
-            if(o != null)
-                return o.ToString();
-            else
-                return "";
+            try
+            {
+                SqlCommand comm = new SqlCommand(sql, conn);
+                comm.CommandType = commandType;
+                comm.CommandTimeout = timeOut;
+                SetParameters(comm, opars);
+                // The connection is closed only after the value is read, since ExecuteScalar needs
+                // the open connection.
+                object o = comm.ExecuteScalar();
+                if(o != null)
+                    return o.ToString();
+                else
+                    return "";
+            }
+            finally
+            {
+                conn.Close();
+            }
         }
 
         /// <summary>
-        /// Reads up to 1000 bytes from column 0 of the first row into a fixed buffer; shorter
-        /// values leave the remaining bytes zero.
+        /// Returns column 0 of the first row (a byte array for a binary column), or null when the
+        /// query yields no row or a null.
         /// </summary>
         public object ExecuteScalarObject(string sql, CommandType commandType, string connectString, int timeOut, params object[] opars)
         {
             SqlConnection conn = GetConnection(connectString);
             conn.Open();
-            SqlCommand comm = new SqlCommand(sql, conn);
-            comm.CommandType = commandType;
-            SetParameters(comm, opars);
-            SqlDataReader reader = comm.ExecuteReader();
-            // The reader is advanced once so GetBytes works on the first row.
-            reader.Read();
-            byte[] raw = new byte[1000];
-            reader.GetBytes(0, 0, raw, 0, 1000);
-            conn.Close();
+            try
+            {
+                SqlCommand comm = new SqlCommand(sql, conn);
+                comm.CommandType = commandType;
+                comm.CommandTimeout = timeOut;
+                SetParameters(comm, opars);
+                SqlDataReader reader = comm.ExecuteReader();
+                object raw = null;
+                // The reader is advanced once so GetValue works on the first row, if there is one.
+                if (reader.Read())
+                    raw = reader.GetValue(0);
 
-            if (raw != null)
-                return raw;
-            else
-                return null;
+                if (raw != null && !(raw is System.DBNull))
+                    return raw;
+                else
+                    return null;
+            }
+            finally
+            {
+                conn.Close();
+            }
         }
         /// <summary>
         /// Fill loads every result set into the returned DataSet, one table per result set.
@@ -97,15 +117,22 @@ namespace DALVORIA.Database
         {
             SqlConnection conn = GetConnection(connectString);
             conn.Open();
-            SqlCommand comm = new SqlCommand(sql, conn);
-            comm.CommandType = commandType;
-            SetParameters(comm, opars);
-            SqlDataAdapter adapter = new SqlDataAdapter(comm);
-            DataSet dataSet = new DataSet();
-            adapter.Fill(dataSet);
-            if (conn.State != System.Data.ConnectionState.Closed)
-                conn.Close();
-            return dataSet;
+            try
+            {
+                SqlCommand comm = new SqlCommand(sql, conn);
+                comm.CommandType = commandType;
+                comm.CommandTimeout = timeOut;
+                SetParameters(comm, opars);
+                SqlDataAdapter adapter = new SqlDataAdapter(comm);
+                DataSet dataSet = new DataSet();
+                adapter.Fill(dataSet);
+                return dataSet;
+            }
+            finally
+            {
+                if (conn.State != System.Data.ConnectionState.Closed)
+                    conn.Close();
+            }
         }
 
         public DataTable ExecuteDataTable(string sql, CommandType commandType, string connectString, int timeOut, string tableName, params object[] opars)
@@ -119,8 +146,8 @@ namespace DALVORIA.Database
         }
 
         /// <summary>
-        /// The reader is returned while its connection is still open; the caller owns both and must
-        /// close the reader.
+        /// The reader is returned while its connection is still open; closing the reader closes the
+        /// connection.
         /// </summary>
         public object ExecuteDataReader(string sql, CommandType commandType,string connectString, int timeOut, string tableName, params object[] opars)
         {
@@ -128,8 +155,9 @@ namespace DALVORIA.Database
             conn.Open();
             SqlCommand comm = new SqlCommand(sql, conn);
             comm.CommandType = commandType;
+            comm.CommandTimeout = timeOut;
             SetParameters(comm, opars);
-            SqlDataReader dataReader = comm.ExecuteReader();
+            SqlDataReader dataReader = comm.ExecuteReader(CommandBehavior.CloseConnection);
             return dataReader;
         }
     }

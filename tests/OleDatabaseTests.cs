@@ -32,8 +32,10 @@ namespace DALVORIA.Database.Tests
 
 			Assert.Equal("8", db.ExecuteScalar(sql("SELECT SUM(qty) FROM {0}"), CommandType.Text, connect, 30));
 			byte[] raw = (byte[])db.ExecuteScalarObject(sql("SELECT data FROM {0} WHERE name = @name"), CommandType.Text, connect, 30, "@name", "bolt");
-			Assert.Equal(new byte[] { 1, 2, 3, 0 }, raw.Take(4));
-			Assert.Equal(1000, raw.Length);
+			Assert.Equal(new byte[] { 1, 2, 3 }, raw);
+			Assert.Equal(8L, db.ExecuteScalarObject(sql("SELECT SUM(qty) FROM {0}"), CommandType.Text, connect, 30));
+			Assert.Null(db.ExecuteScalarObject(sql("SELECT data FROM {0} WHERE name = @name"), CommandType.Text, connect, 30, "@name", "washer"));
+			Assert.Null(db.ExecuteScalarObject(sql("SELECT MAX(data) FROM {0} WHERE qty > @qty"), CommandType.Text, connect, 30, "@qty", 9));
 			DataSet dataSet = db.ExecuteDataSet(sql("SELECT name FROM {0} ORDER BY name"), CommandType.Text, connect, 30);
 			Assert.Equal(new object[] { "bolt", "nut" }, dataSet.Tables[0].Rows.Cast<DataRow>().Select(r => r[0]));
 			DataTable dataTable = db.ExecuteDataTable(sql("SELECT name, qty FROM {0} WHERE qty > @qty"), CommandType.Text, connect, 30, "parts", "@qty", 4);
@@ -97,6 +99,29 @@ namespace DALVORIA.Database.Tests
 			Assert.Contains("HDR=Yes", excel.GetConnectionString(book));
 			excel.Header = false;
 			Assert.Contains("HDR=No", excel.GetConnectionString(book));
+		}
+
+		private class RecordingDatabase : OleDatabase
+		{
+			public readonly System.Collections.Generic.List<OleDbConnection> Connections = new System.Collections.Generic.List<OleDbConnection>();
+
+			public override OleDbConnection GetConnection(string connectString)
+			{
+				OleDbConnection connection = base.GetConnection(connectString);
+				Connections.Add(connection);
+				return connection;
+			}
+		}
+
+		[Fact]
+		public void DataSetAndClosedReaderReleaseTheirConnections()
+		{
+			RecordingDatabase db = new RecordingDatabase();
+			string connect = "Data Source=" + TempFile("release.db");
+			db.ExecuteDataSet("SELECT 1", CommandType.Text, connect, 30);
+			((OleDbDataReader)db.ExecuteDataReader("SELECT 1", CommandType.Text, connect, 30, "one")).Close();
+			Assert.Equal(2, db.Connections.Count);
+			Assert.All(db.Connections, connection => Assert.Equal(ConnectionState.Closed, connection.State));
 		}
 
 		[Fact]

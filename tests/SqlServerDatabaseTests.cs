@@ -37,6 +37,14 @@ namespace DALVORIA.Database.Tests
 		}
 
 		[Fact]
+		public void ClosingTheReaderFreesItsPooledConnection()
+		{
+			string onePool = connect + ";Max Pool Size=1;Connect Timeout=3";
+			((SqlDataReader)db.ExecuteDataReader("SELECT 1", CommandType.Text, onePool, 30, "one")).Close();
+			Assert.Equal("1", db.ExecuteScalar("SELECT 1", CommandType.Text, onePool, 30));
+		}
+
+		[Fact]
 		public void FailuresSurfaceAsSqlException()
 		{
 			Assert.Throws<SqlException>(() => db.ExecuteNonQuery("INSERT INTO missing VALUES (1)", CommandType.Text, connect, 30));

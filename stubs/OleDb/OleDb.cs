@@ -83,6 +83,15 @@ namespace System.Data.OleDb
 			this.reader = reader;
 		}
 
+		/// <summary>
+		/// Lets OleDbCommand.ExecuteReader(behavior), which returns SQLite's reader here, be taken as
+		/// an OleDbDataReader, as the real one returns.
+		/// </summary>
+		public static implicit operator OleDbDataReader(SqliteDataReader reader)
+		{
+			return new OleDbDataReader(reader);
+		}
+
 		public bool Read() { return reader.Read(); }
 
 		public object GetValue(int ordinal) { return reader.GetValue(ordinal); }
