@@ -88,8 +88,7 @@ namespace DALVORIA.Database
 				connection = GetConnection(connectString);
 				connection.Open();
 			}
-			OleDbConnection conn = connection;
-			OleDbCommand comm = new OleDbCommand(sql,conn);
+			OleDbCommand comm = new OleDbCommand(sql,connection);
 			comm.CommandType = commandType;
 			comm.CommandTimeout = timeOut;
 			SetParameters(comm,opars);
@@ -201,7 +200,6 @@ namespace DALVORIA.Database
 					DataRow newRow = dataTable.NewRow();
 					for (int i = 0; i < drs.Rows.Count; ++i)
 					{
-						string s = drs.Rows[i][0].ToString();
 						newRow[i] = dataReader.GetValue(i);
 					}
 					dataTable.Rows.Add(newRow);

@@ -1,5 +1,4 @@
 using System.Data;
-using System.Data.OleDb;
 using System.Data.SqlClient;
 
 namespace DALVORIA.Database
@@ -130,7 +129,7 @@ namespace DALVORIA.Database
             }
             finally
             {
-                if (conn.State != System.Data.ConnectionState.Closed)
+                if (conn.State != ConnectionState.Closed)
                     conn.Close();
             }
         }
