@@ -187,8 +187,8 @@ namespace DALVORIA.Database
 				// Copies the reader by hand into a table whose columns are all typed System.Object.
 				OleDbDataReader dataReader = comm.ExecuteReader();
 				DataTable dataTable = new DataTable();
-				DataTable drs = dataReader.GetSchemaTable();
-				foreach (DataRow dr in drs.Rows)
+				DataTable schemaTable = dataReader.GetSchemaTable();
+				foreach (DataRow dr in schemaTable.Rows)
 				{
 					// Column 0 of the schema table is the column name; a duplicate name makes Add
 					// throw.
@@ -198,7 +198,7 @@ namespace DALVORIA.Database
 				while (dataReader.Read())
 				{
 					DataRow newRow = dataTable.NewRow();
-					for (int i = 0; i < drs.Rows.Count; ++i)
+					for (int i = 0; i < schemaTable.Rows.Count; ++i)
 					{
 						newRow[i] = dataReader.GetValue(i);
 					}
