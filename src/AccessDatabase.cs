@@ -2,7 +2,7 @@ using System.Data;
 namespace DALVORIA.Database
 {
 	/// <summary>
-	/// AccessDatabase the summary description。
+	/// Summary description for AccessDatabase.
 	/// </summary>
 	public class AccessDatabase : DatabaseInterface
 	{
